@@ -54,44 +54,4 @@ namespace GsiElevationMesh
         public List<Point3d> EdgePoints;        // Gi_B: 1-ring boundary points (F1)
         public LayerStats Stats = new LayerStats(); // Internal vs edge counts for this layer
     }
-
-    /// <summary>
-    /// Represents a parsed vector tile (e.g. Roads, Buildings)
-    /// </summary>
-    public class ParsedVectorTile
-    {
-        public TileCoord Coord;
-        public List<RoadFeature> Roads;
-        public List<BuildingFeature> Buildings;
-    }
-
-    /// <summary>
-    /// Represents a road feature
-    /// </summary>
-    public class RoadFeature
-    {
-        public string Id;
-        /// <summary>
-        /// True only when the feature came from the RdEdg layer.
-        /// </summary>
-        public bool IsEdge; // True if road edge (sokuryou)
-        public List<(double Lat, double Lon)> Coordinates;
-        public string RoadType; // Optional metadata
-        public string Name; // Optional metadata
-    }
-
-    /// <summary>
-    /// Represents a building feature
-    /// </summary>
-    public class BuildingFeature
-    {
-        public string Id;
-        /// <summary>
-        /// Each ring has at least 3 points, and there is at least one ring once the building is
-        /// added by the parser.
-        /// </summary>
-        public List<List<(double Lat, double Lon)>> Rings;
-        public string BuildingType; // Optional metadata
-        public string Name; // Optional metadata
-    }
 }

@@ -30,16 +30,16 @@ namespace GsiElevationMesh
         {
             var parsed = new ParsedVectorTile { Coord = coord };
             
-            // Null or empty data returns a tile whose Roads and Buildings lists are null, not
-            // empty.
+            // Null or empty data returns a tile whose lists are empty.
             if (pbfData == null || pbfData.Length == 0) return parsed;
 
-            // Roads and buildings each re-parse the whole buffer. A failure inside either one is
-            // caught there and gives an empty list, so this catch only sees errors outside them.
+            // Roads, buildings and contours each re-parse the whole buffer. A failure inside any
+            // one is caught there and gives an empty list, so this catch only sees errors outside them.
             try
             {
                 parsed.Roads = ExtractRoads(pbfData, coord, includeRoadEdges);
                 parsed.Buildings = ExtractBuildings(pbfData, coord);
+                parsed.Contours = ExtractContours(pbfData, coord);
             }
             catch (Exception ex)
             {
@@ -332,7 +332,7 @@ namespace GsiElevationMesh
                                             {
                                                 // Altitude may arrive as any numeric type or as
                                                 // text. Each is widened to double. A value that
-                                                // cannot be parsed leaves Altitude null.
+                                                // cannot be parsed leaves Altitude at 0.
                                                 if (kvp.Value is double d) contour.Altitude = d;
                                                 else if (kvp.Value is float f) contour.Altitude = f;
                                                 else if (kvp.Value is int i) contour.Altitude = i;

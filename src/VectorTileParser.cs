@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using GsiElevationMesh;
-using Mapbox.VectorTile;
-using Mapbox.VectorTile.ExtensionMethods;
 
 namespace GsiElevationMesh;
 
@@ -23,6 +21,7 @@ public class RoadFeature
     public List<(double lat, double lon)> Coordinates { get; set; }
 
     /// <summary>端部であるかどうか</summary>
+    /// <remarks>True only when the feature came from the RdEdg layer.</remarks>
     public bool IsEdge { get; set; }
 
     public RoadFeature()
@@ -74,6 +73,10 @@ public class BuildingFeature
     public string? Name { get; set; }
 
     /// <summary>ポリゴンの頂点リスト（緯度, 経度）のリストのリスト（ポリゴンリング）</summary>
+    /// <remarks>
+    /// Each ring has at least 3 points, and there is at least one ring once the building is
+    /// added by the parser.
+    /// </remarks>
     public List<List<(double lat, double lon)>> Rings { get; set; }
 
     public BuildingFeature()
