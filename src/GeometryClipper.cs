@@ -287,36 +287,36 @@ namespace GsiElevationMesh
             double dy = inside.Y - outside.Y;
             double dz = inside.Z - outside.Z;
             
-            // t runs from 0 at the outside point to 1 at the inside point. Starting at 1 means no
-            // crossing was found unless some boundary test lowers it.
-            double t = 1.0; // Parameter for intersection
+            // t runs from 0 at the outside point to 1 at the inside point. The outside point lies
+            // beyond at least one side, so some boundary test raises t above 0.
+            double t = 0.0; // Parameter for intersection
             
             // Check intersections with each boundary plane
             if (outside.X < -halfRange && dx != 0)
             {
                 double t_test = (-halfRange - outside.X) / dx;
-                // Taking the smallest t gives the last boundary plane crossed, the point where the
-                // segment actually enters the square. Example: halfRange 10, outside (-20, 0),
-                // inside (0, 0) gives t = 0.5 and point (-10, 0).
-                if (t_test >= 0 && t_test <= 1) t = Math.Min(t, t_test);
+                // Taking the largest t gives the last boundary plane crossed, the point where the
+                // segment actually enters the square. Example: halfRange 10, outside (-20, -30),
+                // inside (0, 0) crosses y = -10 at t = 0.67 and point (-6.67, -10).
+                if (t_test >= 0 && t_test <= 1) t = Math.Max(t, t_test);
             }
             
             if (outside.X > halfRange && dx != 0)
             {
                 double t_test = (halfRange - outside.X) / dx;
-                if (t_test >= 0 && t_test <= 1) t = Math.Min(t, t_test);
+                if (t_test >= 0 && t_test <= 1) t = Math.Max(t, t_test);
             }
             
             if (outside.Y < -halfRange && dy != 0)
             {
                 double t_test = (-halfRange - outside.Y) / dy;
-                if (t_test >= 0 && t_test <= 1) t = Math.Min(t, t_test);
+                if (t_test >= 0 && t_test <= 1) t = Math.Max(t, t_test);
             }
             
             if (outside.Y > halfRange && dy != 0)
             {
                 double t_test = (halfRange - outside.Y) / dy;
-                if (t_test >= 0 && t_test <= 1) t = Math.Min(t, t_test);
+                if (t_test >= 0 && t_test <= 1) t = Math.Max(t, t_test);
             }
             
             // A crossing exactly at the inside point (t = 1) returns null, so no duplicate vertex
