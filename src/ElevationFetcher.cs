@@ -46,6 +46,16 @@ public class ElevationFetcher : IDisposable
 
     public TileCache Cache => _cache;
 
+    /// <summary>
+    /// The GSI_TILE_SERVER setting (scheme, host and port), when set, takes the place of the GSI
+    /// server in a tile URL.
+    /// </summary>
+    internal static string WithServer(string url)
+    {
+        var server = Environment.GetEnvironmentVariable("GSI_TILE_SERVER");
+        return string.IsNullOrEmpty(server) ? url : url.Replace("https://cyberjapandata.gsi.go.jp", server.TrimEnd('/'));
+    }
+
     public async Task<ElevationTile> FetchTileAsync(int tileX, int tileY, int zoom, CancellationToken cancellationToken = default)
     {
         return await FetchTileAsync(new TileCoord(tileX, tileY, zoom), cancellationToken).ConfigureAwait(false);
@@ -66,7 +76,7 @@ public class ElevationFetcher : IDisposable
         byte[]? pngData = null;
         foreach (var baseUrl in TileUrls)
         {
-            string url = $"{baseUrl}/{coord.Zoom}/{coord.X}/{coord.Y}.png";
+            string url = WithServer($"{baseUrl}/{coord.Zoom}/{coord.X}/{coord.Y}.png");
             Console.WriteLine($"[DEBUG] FetchTileAsync: trying {url}");
 
             int retry = 0;

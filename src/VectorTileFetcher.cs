@@ -86,8 +86,8 @@ public class VectorTileFetcher : IDisposable
         // キャッシュにない場合は取得
         var urls = new[]
         {
-            string.Format(TileUrlTemplate, coord.Zoom, coord.X, coord.Y),
-            string.Format(FallbackTileUrlTemplate, coord.Zoom, coord.X, coord.Y)
+            ElevationFetcher.WithServer(string.Format(TileUrlTemplate, coord.Zoom, coord.X, coord.Y)),
+            ElevationFetcher.WithServer(string.Format(FallbackTileUrlTemplate, coord.Zoom, coord.X, coord.Y))
         };
 
         byte[]? pbfData = null;
