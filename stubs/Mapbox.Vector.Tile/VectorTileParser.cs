@@ -79,7 +79,7 @@ public static class VectorTileParser
     /// <summary>
     /// Each command integer holds the command id in its low 3 bits and a repeat count above them;
     /// MoveTo and LineTo are followed by zigzag-encoded X and Y deltas from the last point. MoveTo
-    /// starts a new part, and ClosePath closes the ring by repeating its first point.
+    /// starts a new part; ClosePath adds no point, so a ring does not repeat its first point.
     /// </summary>
     private static List<List<Coordinate>> DecodeGeometry(List<uint> commands)
     {
@@ -91,11 +91,7 @@ public static class VectorTileParser
         {
             uint command = commands[i] & 7, count = commands[i] >> 3;
             i++;
-            if (command == ClosePath)
-            {
-                if (part != null && part.Count > 0) part.Add(new Coordinate { X = part[0].X, Y = part[0].Y });
-                continue;
-            }
+            if (command == ClosePath) continue;
             if (command != MoveTo && command != LineTo)
                 throw new InvalidDataException($"Unknown geometry command {command}");
             for (uint n = 0; n < count; n++)
