@@ -151,7 +151,7 @@ public sealed class TileServer : IDisposable
         return png.ToArray();
     }
 
-    private static void WriteChunk(Stream png, string type, byte[] data)
+    public static void WriteChunk(Stream png, string type, byte[] data)
     {
         var typeAndData = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
         var number = new byte[4];

@@ -1,4 +1,6 @@
+using System.Drawing;
 using Rhino;
+using Rhino.Commands;
 using Rhino.Geometry;
 using RhinoHost;
 
@@ -40,5 +42,52 @@ public class CommandTests
                 Assert.True(b.Min.X >= -HalfWidth - 1e-3 && b.Max.X <= HalfWidth + 1e-3 && b.Min.Y >= -HalfWidth - 1e-3 && b.Max.Y <= HalfWidth + 1e-3,
                             $"{name}: {b.Min} to {b.Max} leaves the square"));
         }
+    }
+
+    [Fact]
+    public void CancelledAtTheFirstPrompt_EndsAsCancelWithNothingAdded()
+    {
+        var doc = RhinoDoc.Create(UnitSystem.Meters);
+        Program.Load(typeof(GsiElevationMeshPlugin).Assembly);
+        Console.SetIn(new StringReader(""));
+
+        Assert.Equal(Result.Cancel, RhinoApp.RunCommand(doc, "GsiElevationMesh"));
+        Assert.Empty(doc.Objects);
+        Assert.Equal(0, doc.Layers.Count);
+    }
+
+    [Fact]
+    public void OneRunsAnswers_BecomeTheNextRunsDefaults()
+    {
+        using var server = TestServers.StartSample();
+        Program.Load(typeof(GsiElevationMeshPlugin).Assembly);
+        Answer("GsiElevationMesh", "35.6812", "139.7671", "300", "50", "Roads=Yes", "Buildings=No", "Contours=No", "");
+        Program.CommandLoop(RhinoDoc.Create(UnitSystem.Meters));
+
+        var doc = RhinoDoc.Create(UnitSystem.Meters);
+        Answer("GsiElevationMesh", "", "", "", "", "");
+        Program.CommandLoop(doc);
+
+        var terrain = doc.Objects.Single(o => doc.Layers[o.Attributes.LayerIndex].Name == LayerManager.TerrainLayerName);
+        Assert.Equal(7 * 7, ((Mesh)terrain.Geometry).Vertices.Count);
+        Assert.Contains(doc.Objects, o => doc.Layers[o.Attributes.LayerIndex].Name == LayerManager.RoadsLayerName);
+    }
+}
+
+public class LayerManagerTests
+{
+    [Fact]
+    public void ChildLayerUnderTheParentWithItsColour_ReusedOnTheNextCall()
+    {
+        var doc = RhinoDoc.Create(UnitSystem.Meters);
+
+        int index = LayerManager.GetRoadsLayerIndex(doc);
+        Assert.Equal(index, LayerManager.GetRoadsLayerIndex(doc));
+
+        Assert.Equal(2, doc.Layers.Count);
+        var parent = doc.Layers[LayerManager.GetOrCreateParentLayer(doc)];
+        var roads = doc.Layers[index];
+        Assert.Equal(parent.Id, roads.ParentLayerId);
+        Assert.Equal(Color.FromArgb(80, 80, 80).ToArgb(), roads.Color.ToArgb());
     }
 }

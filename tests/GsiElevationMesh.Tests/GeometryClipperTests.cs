@@ -16,4 +16,19 @@ public class GeometryClipperTests
         Assert.Equal(-10, points[0].Y, 9);
         Assert.Equal(10, points[^1].X, 9);
     }
+
+    [Fact]
+    public void FilterBrepsInBounds_KeepsByCentroid_AnyPart_OrWhole()
+    {
+        Brep Box(double x0, double x1) => new Box(Plane.WorldXY, new Interval(x0, x1), new Interval(-2, 2), new Interval(0, 5)).ToBrep();
+        var inside = Box(-5, 5);
+        var centreIn = Box(4, 12);
+        var centreOut = Box(8, 14);
+        var outside = Box(20, 30);
+        var breps = new List<Brep> { inside, centreIn, centreOut, outside };
+
+        Assert.Equal(new[] { inside, centreIn }, GeometryClipper.FilterBrepsInBounds(breps, 10, BrepClipMode.CentroidInside));
+        Assert.Equal(new[] { inside, centreIn, centreOut }, GeometryClipper.FilterBrepsInBounds(breps, 10, BrepClipMode.AnyPartInside));
+        Assert.Equal(new[] { inside }, GeometryClipper.FilterBrepsInBounds(breps, 10, BrepClipMode.CompletelyInside));
+    }
 }

@@ -15,7 +15,7 @@ public class ProcessState
 
 internal static class TestServers
 {
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -24,7 +24,7 @@ internal static class TestServers
         return port;
     }
 
-    private static void PointFetchersAt(int port) => Environment.SetEnvironmentVariable("GSI_TILE_SERVER", $"http://127.0.0.1:{port}");
+    public static void PointFetchersAt(int port) => Environment.SetEnvironmentVariable("GSI_TILE_SERVER", $"http://127.0.0.1:{port}");
 
     /// <summary>The GSI tile server replacement with the sample data.</summary>
     public static TileServer StartSample()
@@ -35,4 +35,38 @@ internal static class TestServers
         PointFetchersAt(port);
         return server;
     }
+}
+
+/// <summary>
+/// A server on a free loopback port, pointed at by GSI_TILE_SERVER, that answers each path from a
+/// function (null: 404) and keeps the paths asked for.
+/// </summary>
+internal sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public LoopbackServer(Func<string, byte[]?> answer)
+    {
+        int port = TestServers.FreePort();
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Start();
+        TestServers.PointFetchersAt(port);
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var context = await _listener.GetContextAsync();
+                var path = context.Request.Url!.AbsolutePath;
+                lock (Paths) Paths.Add(path);
+                var body = answer(path);
+                context.Response.StatusCode = body == null ? 404 : 200;
+                if (body != null) context.Response.OutputStream.Write(body);
+                context.Response.Close();
+            }
+        });
+    }
+
+    public List<string> Paths { get; } = new();
+
+    public void Dispose() => _listener.Close();
 }

@@ -1,4 +1,4 @@
-using GsiElevationMesh;
+using System.Text;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO.VectorTiles;
@@ -75,5 +75,75 @@ public class VectorTileParserTests
         Assert.Equal("3101", parsed.BuildingType);
         var ring = Assert.Single(parsed.Rings);
         foreach (var corner in building) Assert.Contains(ring, p => Math.Abs(p.lat - corner.Y) <= TileUnit && Math.Abs(p.lon - corner.X) <= TileUnit);
+    }
+
+    [Fact]
+    public void LayerNamesMatchInAnyCase_WithTheirAliases()
+    {
+        var line = Factory.CreateLineString(new[] { At(0.1, 0.1), At(0.9, 0.9) });
+        var square = Factory.CreatePolygon(new[] { At(0.4, 0.4), At(0.5, 0.4), At(0.5, 0.5), At(0.4, 0.4) });
+        var tile = WriteTile(("ROAD", Feature(line)), ("rdEDG", Feature(line)), ("Building", Feature(square)));
+
+        var roads = VectorTileParser.ExtractRoads(tile, Coord);
+        Assert.Equal(new[] { false, true }, roads.Select(r => r.IsEdge).OrderBy(e => e));
+        Assert.Single(VectorTileParser.ExtractBuildings(tile, Coord));
+    }
+
+    private static uint ZigZag(int value) => (uint)((value << 1) ^ (value >> 31));
+
+    /// <summary>A tile whose BldA layer holds one polygon feature for each list of rings, written straight to the tile contract.</summary>
+    private static byte[] RawBuildings(params (int X, int Y)[][][] features)
+    {
+        var layer = new Tile.Layer { Name = "BldA", Version = 2, Extent = 4096 };
+        foreach (var rings in features)
+        {
+            var feature = new Tile.Feature { Type = Tile.GeomType.Polygon };
+            int x = 0, y = 0;
+            foreach (var ring in rings)
+            {
+                for (int i = 0; i < ring.Length; i++)
+                {
+                    if (i < 2) feature.Geometry.Add(i == 0 ? 9u : (uint)((ring.Length - 1) << 3 | 2));
+                    feature.Geometry.Add(ZigZag(ring[i].X - x));
+                    feature.Geometry.Add(ZigZag(ring[i].Y - y));
+                    (x, y) = ring[i];
+                }
+                feature.Geometry.Add(15);
+            }
+            layer.Features.Add(feature);
+        }
+        var tile = new Tile();
+        tile.Layers.Add(layer);
+        using var stream = new MemoryStream();
+        ProtoBuf.Serializer.Serialize(stream, tile);
+        return stream.ToArray();
+    }
+
+    [Fact]
+    public void RingOfFewerThanThreePoints_IsDropped()
+    {
+        var twoPoints = new[] { (100, 100), (200, 100) };
+        var triangle = new[] { (300, 300), (400, 300), (400, 400) };
+
+        var building = Assert.Single(VectorTileParser.ExtractBuildings(RawBuildings(new[] { twoPoints, triangle }, new[] { twoPoints }), Coord));
+        Assert.Equal(3, Assert.Single(building.Rings).Count);
+    }
+
+    [Fact]
+    public void ContourAltiAndFtCode_AreReadIntoAltitudeAndContourType()
+    {
+        var line = Factory.CreateLineString(new[] { At(0.1, 0.1), At(0.9, 0.9) });
+        var tile = WriteTile(("Cntr", Feature(line, ("alti", 30.0), ("ftCode", 7351L))),
+                             ("Cntr", Feature(line, ("alti", 20L), ("ftCode", "7352"))));
+
+        var contours = VectorTileParser.ExtractContours(tile, Coord).OrderBy(c => c.Altitude).ToList();
+        Assert.Equal(new[] { 20.0, 30.0 }, contours.Select(c => c.Altitude));
+        Assert.Equal(new[] { ContourType.Intermediate, ContourType.Index }, contours.Select(c => c.ContourType));
+    }
+
+    [Fact]
+    public void BytesThatAreNotATile_GiveAnEmptyList()
+    {
+        Assert.Empty(VectorTileParser.ExtractRoads(Encoding.ASCII.GetBytes("<html>404 Not Found</html>"), Coord));
     }
 }
