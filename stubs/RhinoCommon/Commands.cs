@@ -5,15 +5,13 @@ namespace Rhino.Commands
     {
         Success,
         Cancel,
-        Nothing,
         Failure,
         UnknownCommand
     }
 
     public enum RunMode
     {
-        Interactive,
-        Scripted
+        Interactive
     }
 
     public abstract class Command

@@ -7,7 +7,6 @@ namespace Rhino.Input
 {
     public enum GetResult
     {
-        NoResult,
         Cancel,
         Nothing,
         Option,

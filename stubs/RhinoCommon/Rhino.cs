@@ -93,7 +93,7 @@ public class ObjectTable : IEnumerable<RhinoObject>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public class LayerTable : IEnumerable<Layer>
+public class LayerTable
 {
     private readonly List<Layer> _layers = new();
 
@@ -115,9 +115,6 @@ public class LayerTable : IEnumerable<Layer>
         _layers.Add(layer);
         return _layers.Count - 1;
     }
-
-    public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 /// <summary>
