@@ -79,9 +79,9 @@ public class BuildingGenerator
                 points.Add(new Point3d(x, y, elevation));
             }
 
-            // Guards the case where the sampled elevations leave the maximum non-finite; the
-            // building then sits at zero.
-            if (double.IsInfinity(maxElevation) || double.IsNaN(maxElevation))
+            // Guards the case where the sampled elevations leave the maximum non-finite, or never
+            // raise it because every one is NaN; the building then sits at zero.
+            if (double.IsInfinity(maxElevation) || double.IsNaN(maxElevation) || maxElevation == double.MinValue)
             {
                 maxElevation = 0;
             }
@@ -200,7 +200,7 @@ public class BuildingGenerator
                     points.Add(new Point3d(x, y, elevation));
                 }
 
-                if (double.IsInfinity(maxElevation) || double.IsNaN(maxElevation))
+                if (double.IsInfinity(maxElevation) || double.IsNaN(maxElevation) || maxElevation == double.MinValue)
                 {
                     maxElevation = 0;
                 }

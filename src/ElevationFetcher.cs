@@ -84,7 +84,7 @@ public class ElevationFetcher : IDisposable
             {
                 try
                 {
-                    var response = await _httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
+                    using var response = await _httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
                     // A 404 means the source has no tile there, so it moves straight to the next
                     // source without retrying.
                     if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -97,7 +97,7 @@ public class ElevationFetcher : IDisposable
                     Console.WriteLine($"[DEBUG] FetchTileAsync: downloaded {pngData.Length} bytes from {baseUrl}");
                     break;
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     throw;
                 }
@@ -106,6 +106,11 @@ public class ElevationFetcher : IDisposable
                     Console.WriteLine($"[DEBUG] FetchTileAsync: retry {retry + 1} due to {ex.Message}");
                     // The wait grows linearly: 1 s, then 2 s.
                     await Task.Delay(RetryDelayMs * (retry + 1), cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    // The last attempt's failure moves on to the next source.
+                    Console.WriteLine($"[DEBUG] FetchTileAsync: {url} failed: {ex.Message}");
                 }
                 retry++;
             }
@@ -151,9 +156,9 @@ public class ElevationFetcher : IDisposable
                 try
                 {
                     var tile = await FetchTileAsync(coord, cancellationToken).ConfigureAwait(false);
-                    Interlocked.Increment(ref completed);
+                    int done = Interlocked.Increment(ref completed);
                     // Reports can arrive out of order because tasks finish concurrently.
-                    progress?.Report((completed, tileList.Count));
+                    progress?.Report((done, tileList.Count));
                     return tile;
                 }
                 finally

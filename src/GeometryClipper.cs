@@ -118,6 +118,18 @@ namespace GsiElevationMesh
                         // yields two separate polylines.
                         clippedPoints.Clear();
                     }
+                    else if (i > 0)
+                    {
+                        // Both ends lie outside, but the segment can still pass through the
+                        // square; it does when the middle of its entry and exit points is inside.
+                        var entry = GetBoundaryIntersection(polyline[i - 1], pt, halfRange);
+                        var exit = GetBoundaryIntersection(pt, polyline[i - 1], halfRange);
+                        if (entry.HasValue && exit.HasValue && IsPointInBounds(new Point3d(
+                                (entry.Value.X + exit.Value.X) / 2.0, (entry.Value.Y + exit.Value.Y) / 2.0, 0), halfRange))
+                        {
+                            result.Add(new Polyline(new[] { entry.Value, exit.Value }).ToPolylineCurve());
+                        }
+                    }
                 }
             }
             
@@ -206,7 +218,8 @@ namespace GsiElevationMesh
                     {
                         // 0.001 is the boolean tolerance in model units. The clip box spans Z from
                         // -10000 to 10000, so only X and Y limit the result.
-                        var intersections = Brep.CreateBooleanIntersection(brep, clipBrep, 0.001);
+                        // A null result means the intersection failed, so it takes the fallback too.
+                        var intersections = Brep.CreateBooleanIntersection(brep, clipBrep, 0.001) ?? throw new InvalidOperationException("Boolean intersection failed");
                         if (intersections != null && intersections.Length > 0)
                         {
                             foreach (var intersection in intersections)

@@ -27,11 +27,11 @@ namespace GsiElevationMesh
             double minZ = bbox.Min.Z;
             double maxZ = bbox.Max.Z;
 
-            // If the mesh's height span is smaller than one interval, no contours are made and the
-            // list is empty.
-            if (maxZ - minZ < interval)
+            // If no multiple of the interval lies within the mesh's height span, no contours are
+            // made and the list is empty.
+            if (Math.Ceiling(minZ / interval) * interval > maxZ)
             {
-                Console.WriteLine($"[WARN] Elevation range ({maxZ - minZ:F2}m) is smaller than interval ({interval}m)");
+                Console.WriteLine($"[WARN] Elevation range ({minZ:F2}m to {maxZ:F2}m) holds no multiple of interval ({interval}m)");
                 return result;
             }
 

@@ -99,7 +99,7 @@ public class VectorTileFetcher : IDisposable
             {
                 try
                 {
-                    var response = await _httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
+                    using var response = await _httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
 
                     // A 404 is treated as final for this URL and moves straight to the fallback,
                     // with no retry.
@@ -116,17 +116,21 @@ public class VectorTileFetcher : IDisposable
                     pbfData = DecompressIfGzipped(content);
                     break;
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
-                    // An HttpClient timeout also throws TaskCanceledException, so a timeout ends
-                    // the whole fetch rather than being retried.
+                    // An HttpClient timeout also throws TaskCanceledException, but without the
+                    // caller's cancellation, so a timeout is retried like any other failure.
                     throw; // キャンセルは即座に伝播
                 }
                 catch (Exception) when (retry < MaxRetries - 1)
                 {
                     // The delay grows linearly: 1 s after the first failure, then 2 s. On the last
-                    // attempt the filter fails and the exception propagates to the caller.
+                    // attempt the filter fails and the next catch moves on to the fallback URL.
                     await Task.Delay(RetryDelayMs * (retry + 1), cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    // 最後の試行も失敗した場合は次のURLを試す
                 }
 
                 retry++;
@@ -176,10 +180,10 @@ public class VectorTileFetcher : IDisposable
                 try
                 {
                     var data = await FetchTileAsync(coord, cancellationToken).ConfigureAwait(false);
-                    Interlocked.Increment(ref completed);
-                    // The count in the report is read after the increment, so reports can arrive
-                    // out of order across threads.
-                    progress?.Report((completed, tileList.Count));
+                    var done = Interlocked.Increment(ref completed);
+                    // Each report carries the count its own increment returned, but reports can
+                    // arrive out of order across threads.
+                    progress?.Report((done, tileList.Count));
                     return (coord, data);
                 }
                 finally
@@ -191,7 +195,8 @@ public class VectorTileFetcher : IDisposable
             tasks.Add(task);
         }
 
-        // One failing tile makes WhenAll throw, and results from the other tiles are lost.
+        // A tile that fails after every retry comes back as null; only a cancellation makes
+        // WhenAll throw, and results from the other tiles are then lost.
         var taskResults = await Task.WhenAll(tasks).ConfigureAwait(false);
 
         foreach (var (coord, data) in taskResults)
@@ -224,8 +229,8 @@ public class VectorTileFetcher : IDisposable
             }
             catch
             {
-                // If decompression fails, the raw bytes are passed on as if they were plain PBF.
-                return data; // 解凍失敗時は元のデータを返す
+                // If decompression fails, no data is returned, so nothing corrupt is cached.
+                return null; // 解凍失敗時はnullを返す
             }
         }
 

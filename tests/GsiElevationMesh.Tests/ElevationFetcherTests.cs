@@ -111,6 +111,16 @@ public class ElevationFetcherTests
     }
 
     [Fact]
+    public async Task ServerErrorAtDem5aOnEveryAttempt_FallsBackToDem5b()
+    {
+        using var server = new LoopbackServer(_ => Png(0), path => path.StartsWith("/xyz/dem5a_png/"));
+        using var fetcher = new ElevationFetcher();
+
+        AssertHeights(await fetcher.FetchTileAsync(Coord));
+        Assert.Equal(4, server.Paths.Count);
+    }
+
+    [Fact]
     public async Task TileThatNoSourceHolds_IsCachedEmptyAndNotAskedForAgain()
     {
         using var server = new LoopbackServer(_ => null);

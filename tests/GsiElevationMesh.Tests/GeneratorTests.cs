@@ -29,6 +29,28 @@ public class GeneratorTests
     }
 
     [Fact]
+    public void Building_AndItsFootprint_WhoseGroundIsNaNEverywhere_SitAtZero()
+    {
+        var cache = new TileCache();
+        for (int dx = -1; dx <= 1; dx++)
+            for (int dy = -1; dy <= 1; dy++)
+            {
+                var tile = new ElevationTile(new TileCoord(Ground.Center.X + dx, Ground.Center.Y + dy, 15));
+                for (int py = 0; py < 256; py++)
+                    for (int px = 0; px < 256; px++)
+                        tile.Elevations[py, px] = double.NaN;
+                cache.Set(tile.Coord, tile);
+            }
+        var building = new BuildingFeature { Rings = { Places((0, 0), (30, 0), (30, 30), (0, 30)) } };
+        var generator = new BuildingGenerator(new ElevationInterpolator(cache, 15), Ground.CenterLat, Ground.CenterLon) { DefaultHeight = 12 };
+
+        var box = Assert.Single(generator.GenerateBuildings(new[] { building })).GetBoundingBox(true);
+        Assert.Equal((0, 12), (box.Min.Z, box.Max.Z));
+        Assert.True(Assert.Single(generator.GenerateFootprints(new[] { building })).TryGetPolyline(out var points));
+        Assert.All(points, p => Assert.Equal(0, p.Z));
+    }
+
+    [Fact]
     public void Roads_LiftedATenthOfAMetreAboveTheGround_CentrelinesAndEdgesSplitApart()
     {
         var centreline = new RoadFeature { Coordinates = Places((-40, 0), (0, 5), (40, 10)) };

@@ -18,6 +18,20 @@ public class GeometryClipperTests
     }
 
     [Fact]
+    public void SegmentWithBothEndsOutside_KeepsThePartThatPassesThroughTheSquare_AndOneThatMissesItGivesNothing()
+    {
+        var through = new Polyline(new[] { new Point3d(-20, -5, 0), new Point3d(20, 5, 4) }).ToPolylineCurve();
+        var pastTheCorner = new Polyline(new[] { new Point3d(-20, 5, 0), new Point3d(5, 20, 0) }).ToPolylineCurve();
+
+        var piece = Assert.Single(GeometryClipper.ClipCurvesToBounds(new List<PolylineCurve> { through, pastTheCorner }, 10));
+
+        Assert.True(piece.TryGetPolyline(out var points));
+        Assert.Equal(2, points.Count);
+        Assert.Equal((-10, -2.5, 1), (points[0].X, points[0].Y, points[0].Z));
+        Assert.Equal((10, 2.5, 3), (points[1].X, points[1].Y, points[1].Z));
+    }
+
+    [Fact]
     public void FilterBrepsInBounds_KeepsByCentroid_AnyPart_OrWhole()
     {
         Brep Box(double x0, double x1) => new Box(Plane.WorldXY, new Interval(x0, x1), new Interval(-2, 2), new Interval(0, 5)).ToBrep();

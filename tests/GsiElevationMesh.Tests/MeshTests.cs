@@ -57,9 +57,11 @@ public class MeshContourGeneratorTests
     }
 
     [Fact]
-    public void MeshFlatterThanOneInterval_GivesNoContour()
+    public void MeshFlatterThanOneInterval_GivesTheContourOfAMultipleWithinIt_AndNoneWithoutOne()
     {
-        Assert.Empty(MeshContourGenerator.GenerateContours(Slope(3, 7), 5));
+        var contour = Assert.Single(MeshContourGenerator.GenerateContours(Slope(3, 7), 5));
+        Assert.Equal(5, contour.GetBoundingBox(true).Min.Z, 9);
+        Assert.Empty(MeshContourGenerator.GenerateContours(Slope(6, 9), 5));
     }
 
     [Fact]

@@ -39,13 +39,13 @@ internal static class TestServers
 
 /// <summary>
 /// A server on a free loopback port, pointed at by GSI_TILE_SERVER, that answers each path from a
-/// function (null: 404) and keeps the paths asked for.
+/// function (null: 404), or with a 500 where failing says so, and keeps the paths asked for.
 /// </summary>
 internal sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
 
-    public LoopbackServer(Func<string, byte[]?> answer)
+    public LoopbackServer(Func<string, byte[]?> answer, Func<string, bool>? failing = null)
     {
         int port = TestServers.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -58,8 +58,8 @@ internal sealed class LoopbackServer : IDisposable
                 var context = await _listener.GetContextAsync();
                 var path = context.Request.Url!.AbsolutePath;
                 lock (Paths) Paths.Add(path);
-                var body = answer(path);
-                context.Response.StatusCode = body == null ? 404 : 200;
+                var body = failing?.Invoke(path) == true ? null : answer(path);
+                context.Response.StatusCode = failing?.Invoke(path) == true ? 500 : body == null ? 404 : 200;
                 if (body != null) context.Response.OutputStream.Write(body);
                 context.Response.Close();
             }
