@@ -25,14 +25,14 @@ namespace GsiElevationMesh
         /// The _last* fields are static, so the previous inputs become the defaults for the next
         /// run within the same session; they are not persisted between sessions.
         /// </summary>
-        private static double _lastLatitude = 35.6812;
-        private static double _lastLongitude = 139.7671;
-        private static double _lastRange = 1000;
-        private static double _lastInterval = 10;
+        private static double _lastLatitude = DefaultLatitude;
+        private static double _lastLongitude = DefaultLongitude;
+        private static double _lastRange = DefaultRange;
+        private static double _lastInterval = DefaultInterval;
 
         private static bool _lastGenerateRoads = false;
         private static bool _lastGenerateBuildings = false;
-        private static double _lastBuildingHeight = 10.0;
+        private static double _lastBuildingHeight = DefaultBuildingHeight;
         private static bool _lastIncludeRoadEdges = true;
         private static bool _lastClipToBounds = true;
         private static bool _lastGenerateContours = false;
@@ -451,11 +451,9 @@ namespace GsiElevationMesh
             {
                 Console.WriteLine("[INFO] Downloading vector tiles...");
                 stepStopwatch.Restart();
-                // Both arguments are the same constant, so this always equals VectorZoomLevel
-                // (16). Vector tiles are one zoom level finer than the DEM tiles at 15.
-                int actualVectorZoom = Math.Min(VectorZoomLevel, VectorZoomLevel);
-                var vectorTiles = TileCalculator.GetRequiredTiles(bounds, actualVectorZoom);
-                Console.WriteLine($"[INFO] Required vector tiles: {vectorTiles.Count} (zoom {actualVectorZoom})");
+                // Vector tiles are one zoom level finer than the DEM tiles at 15.
+                var vectorTiles = TileCalculator.GetRequiredTiles(bounds, VectorZoomLevel);
+                Console.WriteLine($"[INFO] Required vector tiles: {vectorTiles.Count} (zoom {VectorZoomLevel})");
 
                 using var vectorFetcher = new VectorTileFetcher();
                 var vectorProgress = new Progress<(int completed, int total)>(p =>
