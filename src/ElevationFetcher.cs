@@ -238,8 +238,7 @@ public class ElevationFetcher : IDisposable
 
     private static ElevationTile CreateEmptyTile(TileCoord coord)
     {
-        var tile = new ElevationTile(coord);
-        return tile;
+        return new ElevationTile(coord);
     }
 
     /// <summary>

@@ -119,8 +119,7 @@ public class ElevationInterpolator
     {
         double r1 = q11 * (1 - fx) + q21 * fx;
         double r2 = q12 * (1 - fx) + q22 * fx;
-        double result = r1 * (1 - fy) + r2 * fy;
-        return result;
+        return r1 * (1 - fy) + r2 * fy;
     }
 
     public List<GridPoint> GetElevations(List<(double lat, double lon, double x, double y)> points)

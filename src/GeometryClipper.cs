@@ -62,10 +62,9 @@ namespace GsiElevationMesh
             }
             
             // For partial intersections, use a simple line-box clipping approach
-            var polyline = new Polyline();
             // A curve that cannot be read as a polyline is dropped entirely, even though its
             // bounding box overlaps the square.
-            if (!curve.TryGetPolyline(out polyline))
+            if (!curve.TryGetPolyline(out var polyline))
                 return result;
             
             var clippedPoints = new List<Point3d>();

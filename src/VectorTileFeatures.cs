@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using GsiElevationMesh;
-
 namespace GsiElevationMesh;
 
 /// <summary>
