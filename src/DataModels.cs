@@ -46,12 +46,12 @@ namespace GsiElevationMesh
         /// <summary>
         /// Each entry in VertexPoints is counted as an internal vertex in Stats.
         /// </summary>
-        public List<Point3d> VertexPoints;      // Gi_A: Mesh vertices (road points)
+        public List<Point3d> VertexPoints;      // Mesh vertices (road points)
         /// <summary>
         /// Each entry in EdgePoints is counted as an external edge point. FinalTotal is the sum of
         /// both lists.
         /// </summary>
-        public List<Point3d> EdgePoints;        // Gi_B: 1-ring boundary points (F1)
+        public List<Point3d> EdgePoints;        // 1-ring boundary points
         public LayerStats Stats = new LayerStats(); // Internal vs edge counts for this layer
     }
 }
